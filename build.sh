@@ -6,10 +6,10 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export WINEDEBUG=-all WINEDLLOVERRIDES="mshtml=" MONO_IOMAP=all
 net() { dotnet publish "$@" -c Release -nologo -v quiet; }
-net 001_Trike/Trike.csproj -r win-x64 --self-contained -o out/trike
+net Trike/Trike.csproj -r win-x64 --self-contained -o out/trike
 net stubs/VideoHelper/VideoHelper.csproj -o out/trike/runtime
 cp stubs/VideoHelper/youtube.py out/trike/
-net 002_part/BrowserSetup.csproj -o out/browser-setup
+net BrowserSetup/BrowserSetup.csproj -o out/browser-setup
 net stubs/Browser/Browser.csproj -o out/browser
 dotnet build stubs/WebServer/WebServer.csproj -c Release -nologo -v quiet
 [ "${1:-}" = test ] || exit 0
