@@ -210,19 +210,19 @@ class Transfer {
     }
 
     public static Transfer LoadJob(SavedJob j) {
-        var dm = new Transfer { finishedUtc = j.finishedUtc, input = j.input, name = j.name, path = j.path,
+        var transfer = new Transfer { finishedUtc = j.finishedUtc, input = j.input, name = j.name, path = j.path,
             status = j.status, directory = j.directory, part = j.part, etag = j.etag, digest = j.digest,
             count = j.count, total = j.total, prefix = j.prefix, due = j.due, priority = j.priority,
             fileLimit = j.fileLimit };
         // A missing saved limit becomes 0, which ReadSize treats as no limit.
-        dm.limit = j.fileLimit.GetValueOrDefault();
-        dm.recorded = j.status == "Completed";
+        transfer.limit = j.fileLimit.GetValueOrDefault();
+        transfer.recorded = j.status == "Completed";
         // A job saved while Downloading, Paused or Connecting cannot continue after a load, so it
         // becomes Interrupted and count rewinds to prefix, the last flushed contiguous offset,
         // which is all that a resume keeps; Queued and Retrying jobs are left as they were.
-        if (dm.Active && !dm.Waiting) { dm.status = "Interrupted"; dm.count = dm.prefix; }
-        dm.last = dm.count;
-        return dm;
+        if (transfer.Active && !transfer.Waiting) { transfer.status = "Interrupted"; transfer.count = transfer.prefix; }
+        transfer.last = transfer.count;
+        return transfer;
     }
 
     /// <summary>
@@ -260,10 +260,10 @@ class Transfer {
     /// creates, so a part path loaded from a saved job that points anywhere else is left alone.
     /// </summary>
     public void Discard() {
-        Guid keep;
+        Guid id;
         if (part != null && Path.GetExtension(part) == ".part"
             && Path.GetDirectoryName(part) == directory
-            && Guid.TryParse(Path.GetFileNameWithoutExtension(part), out keep))
+            && Guid.TryParse(Path.GetFileNameWithoutExtension(part), out id))
             try { File.Delete(part); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
@@ -611,9 +611,9 @@ class Transfer {
     /// it if needed, verifies it, marks it and moves it out; the finally removes the staging files.
     /// </summary>
     void RunHostedVideo(string id, string folder) {
-        string stage = Path.Combine(folder, ".trike-" + Guid.NewGuid().ToString("N"));
+        string staging = Path.Combine(folder, ".trike-" + Guid.NewGuid().ToString("N"));
         try {
-            Directory.CreateDirectory(stage);
+            Directory.CreateDirectory(staging);
             bool vimeo = id.StartsWith("vimeo:", StringComparison.Ordinal);
             int wanted = input.height;
             // Out-of-range heights are sent as 0.
@@ -633,7 +633,7 @@ class Transfer {
             // Python -I isolates the interpreter from user settings, -u stops buffering so
             // progress lines arrive as printed, and pycache_prefix moves bytecode into the local
             // app-data cache.
-            var psi = new ProcessStartInfo(python, "-I -u -X utf8 -X \"pycache_prefix=" + cache + "\" \"" + script + "\" " + id + " " + wanted + " " + lanes + " " + (input.mp3 ? "mp3" : wrapper ? key : "video") + " 0 controls") { WorkingDirectory = stage, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+            var psi = new ProcessStartInfo(python, "-I -u -X utf8 -X \"pycache_prefix=" + cache + "\" \"" + script + "\" " + id + " " + wanted + " " + lanes + " " + (input.mp3 ? "mp3" : wrapper ? key : "video") + " 0 controls") { WorkingDirectory = staging, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
             if (File.Exists(runtime)) psi.EnvironmentVariables["PATH"] = Path.GetDirectoryName(runtime) + ";" + Environment.GetEnvironmentVariable("PATH");
             string err = "No public video available";
             using (Process process = helper = new Process { StartInfo = psi }) {
@@ -657,12 +657,12 @@ class Transfer {
                     // On cancel the helper is killed, unless it has already exited, and reading
                     // stops.
                     if (cancel) { if (process.HasExited) break; process.Kill(); break; }
-                    if (line == "TRIKE_LOOKUP") this.stage = "Finding formats";
-                    if (line.StartsWith("TITLE ")) { name = Clean(line.Substring(6)); this.stage = "Opening streams"; }
+                    if (line == "TRIKE_LOOKUP") stage = "Finding formats";
+                    if (line.StartsWith("TITLE ")) { name = Clean(line.Substring(6)); stage = "Opening streams"; }
                     // At merge time control is dropped, so pausing is refused, and Connecting
                     // shows that byte progress has ended.
                     if (line == "TRIKE_MERGE") lock (controlLock) {
-                        controlledVideo = null; this.stage = "Merging tracks";
+                        controlledVideo = null; stage = "Merging tracks";
                         if (!cancel) status = "Connecting";
                     }
                     string[] fields = line.Split(' ');
@@ -693,7 +693,7 @@ class Transfer {
                         lock (controlLock) if (!cancel && status != "Paused" && controlledVideo != null) status = "Downloading";
                     }
                 }
-                lock (controlLock) { controlledVideo = null; if (!cancel) { this.stage = "Finishing"; status = "Connecting"; } }
+                lock (controlLock) { controlledVideo = null; if (!cancel) { stage = "Finishing"; status = "Connecting"; } }
                 process.WaitForExit();
                 if (cancel) throw new OperationCanceledException();
                 if (process.ExitCode != 0) {
@@ -712,7 +712,7 @@ class Transfer {
             // Takes the first existing file in this order, so audio extensions win over video
             // containers.
             foreach (string extension in new[] { ".mp3", ".m4a", ".opus", ".ogg", ".mp4", ".webm", ".mkv", ".m4v" }) {
-                string candidate = Path.Combine(stage, "media" + extension);
+                string candidate = Path.Combine(staging, "media" + extension);
                 if (File.Exists(candidate)) { media = candidate; break; }
             }
             if (media == null) throw new IOException("No combined audio and video file returned");
@@ -737,7 +737,7 @@ class Transfer {
             // Clears both handles so CanPause and Stop stop using the process. Directory.Delete
             // fails when other files remain, and that error is ignored.
             lock (controlLock) { controlledVideo = null; helper = null; }
-            try { foreach (string file in Directory.GetFiles(stage, "media.*")) File.Delete(file); Directory.Delete(stage); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            try { foreach (string file in Directory.GetFiles(staging, "media.*")) File.Delete(file); Directory.Delete(staging); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
 
@@ -1128,10 +1128,10 @@ class Transfer {
                 Environment.GetFolderPath(Environment.SpecialFolder.Windows), Library.Root, AppContext.BaseDirectory };
             foreach (string blockedPath in blocked) {
                 if (string.IsNullOrWhiteSpace(blockedPath)) continue;
-                string ignored = Path.GetFullPath(blockedPath).TrimEnd('\\') + "\\";
+                string blockedPrefix = Path.GetFullPath(blockedPath).TrimEnd('\\') + "\\";
                 // Both sides end in a backslash, so C:\Windows2 does not match the blocked
                 // C:\Windows\.
-                if ((path.TrimEnd('\\') + "\\").StartsWith(ignored, StringComparison.OrdinalIgnoreCase)) return false;
+                if ((path.TrimEnd('\\') + "\\").StartsWith(blockedPrefix, StringComparison.OrdinalIgnoreCase)) return false;
             }
             return true;
         } catch { return false; }
