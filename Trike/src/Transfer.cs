@@ -1101,13 +1101,13 @@ class Transfer {
 
     /// <summary>
     /// Jobs that are not completed lose their stamp, and a missing or future stamp is reset to now.
-    /// 864000000000 is 86400 × 10,000,000, one day in 100-nanosecond ticks, so 7 days is
-    /// 6048000000000; day counts outside 1 to 3650 never expire.
+    /// Stamps are in ticks, so 7 days is 7 × TimeSpan.TicksPerDay; day counts outside 1 to 3650
+    /// never expire.
     /// </summary>
     internal bool Expired(long now, int days) {
         if (status != "Completed") { finishedUtc = 0; return false; }
         if (finishedUtc <= 0 || finishedUtc > now) finishedUtc = now;
-        return days >= 1 && days <= 3650 && now - finishedUtc >= (long)days * 864000000000L;
+        return days >= 1 && days <= 3650 && now - finishedUtc >= days * TimeSpan.TicksPerDay;
     }
 
     /// <summary>
